@@ -29,7 +29,7 @@ namespace Calabash.Transport.Service.Tcp
         protected override void Close()
         {
             client.Close();
-            client.Client.Close();
+            client.Client?.Close();
             // Closing the socket first unblocks a pending Read, which then throws and lets the
             // loop exit through FireClosed.
             cancellationTokenSource.Cancel();

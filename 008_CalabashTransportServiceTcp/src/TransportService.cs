@@ -38,10 +38,8 @@ namespace Calabash.Transport.Service.Tcp
         {
             foreach (IListener listener in Listeners)
             {
-                listener.Start();
-                // The callback is set after Start, so a connection accepted in between would find
-                // no handler.
                 listener.OnAcceptClient = OnAcceptClient;
+                listener.Start();
             }
         }
 

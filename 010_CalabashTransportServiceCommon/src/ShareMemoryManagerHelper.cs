@@ -11,7 +11,7 @@ namespace Calabash.Transport.Service.Common
         public static byte[] Read(string key)
         {
             byte[] data = new byte[BUFFE_SIZE];
-            using (MemoryMappedFile mmf = MemoryMappedFile.CreateOrOpen(key, BUFFE_SIZE))
+            using (MemoryMappedFile mmf = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), key), FileMode.OpenOrCreate, null, BUFFE_SIZE))
             {
                 using (MemoryMappedViewStream vs = mmf.CreateViewStream())
                 {
@@ -28,7 +28,7 @@ namespace Calabash.Transport.Service.Common
                 mmf.Dispose();
                 mmf = null;
             }
-            mmf = MemoryMappedFile.CreateOrOpen(key, BUFFE_SIZE);
+            mmf = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), key), FileMode.OpenOrCreate, null, BUFFE_SIZE);
             using (MemoryMappedViewStream vs = mmf.CreateViewStream())
             {
                 BinaryWriter writer = new BinaryWriter(vs);
