@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using Calabash.Protocol;
+using Calabash.Platform.Model;
 using Calabash.Protocol.Common;
+using Calabash.Protocol.Daemon;
 using Calabash.Protocol.Serializer;
 using Xunit;
 
@@ -20,6 +22,18 @@ namespace Calabash.Protocol.Tests
             Assert.Equal(1002, BitConverter.ToInt32(bytes, 4));
             var message = Assert.IsType<AuthReq>(PacketHelper.ReadFrom(bytes, crypto).ToMessage());
             Assert.Equal(("k1", 7UL, "p", "v"), (message.key, message.order, message.pid, message.vid));
+        }
+
+        [Fact]
+        public void DaemonMessageKeepsTheClassOfItsAbstractMember()
+        {
+            var gift = new SendGiftMessage { GiftId = "g1", Count = 3, FromUser = new User { Id = "u1" } };
+            var bytes = new DanmuResp { danmu = gift }.ToPacket(crypto).ToBytes();
+
+            Assert.Equal(2008, BitConverter.ToInt32(bytes, 4));
+            var message = Assert.IsType<DanmuResp>(PacketHelper.ReadFrom(bytes, crypto).ToMessage());
+            var back = Assert.IsType<SendGiftMessage>(message.danmu);
+            Assert.Equal(("g1", 3, "u1"), (back.GiftId, back.Count, back.FromUser.Id));
         }
 
         [Fact]
