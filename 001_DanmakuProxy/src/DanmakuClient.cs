@@ -248,7 +248,7 @@ namespace DanmakuProxy
                         {
                             FullPath = Path.Combine(documentPath, FullPath);
                         }
-                        this.p = Process.Start(FullPath);
+                        this.p = Process.Start(FullPath, "Calabash.Business.Daemon");
                         // The relay is started at real-time priority. Only a relay launched here
                         // gets this, not one that was reused.
                         p.PriorityClass = ProcessPriorityClass.RealTime;
@@ -275,7 +275,7 @@ namespace DanmakuProxy
         public int Init(string platformId, string roomId)
         {
             // A zero in the first four bytes of the shared block means no live relay. Because
-            // CreateOrOpen makes a zeroed block when none exists, Init returns -1 in that case.
+            // checkDaemon makes a zeroed block when none exists, Init returns -1 in that case.
             if (checkDaemon() == 0)
             {
                 System.Console.WriteLine("Calabash.Business.Daemon Error");
@@ -322,7 +322,7 @@ namespace DanmakuProxy
         private int checkDaemon()
         {
             //获得句柄,打开共享内存"Calabash.Business.Daemon"
-            MemoryMappedFile mem = MemoryMappedFile.CreateOrOpen("Calabash.Business.Daemon", 0X04);
+            MemoryMappedFile mem = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), "Calabash.Business.Daemon"), FileMode.OpenOrCreate, null, 0X04);
             MemoryMappedViewStream stream = mem.CreateViewStream();
             //从共享内存中读取4个字节数据
             byte[] buffer = new byte[4];

@@ -69,7 +69,7 @@ namespace DanmakuProxy
                         {
                             FullPath = Path.Combine(documentPath, FullPath);
                         }
-                        this.p = Process.Start(FullPath);
+                        this.p = Process.Start(FullPath, mstr_memoryfile);
                         p.PriorityClass = ProcessPriorityClass.RealTime;
                     }
                     catch (Exception ex)
@@ -92,7 +92,7 @@ namespace DanmakuProxy
         private int checkDaemon()
         {
             //获得句柄,打开共享内存
-            MemoryMappedFile mem = MemoryMappedFile.CreateOrOpen(mstr_memoryfile, 0X04);
+            MemoryMappedFile mem = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), mstr_memoryfile), FileMode.OpenOrCreate, null, 0X04);
             MemoryMappedViewStream stream = mem.CreateViewStream();
             //从共享内存中读取4个字节数据
             byte[] buffer = new byte[4];
@@ -479,19 +479,19 @@ namespace DanmakuProxy
             switch (mPlatformID)
             {
                 case "Douyu":
-                    if (a_property.PropertyName == "UserCount" && a_property.Type == PropertyType.Online)
+                    if (a_property.PropertyName == "UserCount" && a_property.Type == PropertyType.UserOnline)
                     {
                         a_writer_roominfo.WritePropertyName("OnlineView");
                         // Douyu's GiftTotal is the raw string value. Huya and the default case
                         // convert it to an integer.
                         a_writer_roominfo.WriteValue(a_property.ValueUint);
                     }
-                    else if (a_property.PropertyName == "FansNum" && a_property.Type == PropertyType.Fans)
+                    else if (a_property.PropertyName == "FansNum" && a_property.Type == PropertyType.FansNumber)
                     {
                         a_writer_roominfo.WritePropertyName("Fans");
                         a_writer_roominfo.WriteValue(a_property.ValueUint);
                     }
-                    else if (a_property.PropertyName == "Hot" && a_property.Type == PropertyType.Online)
+                    else if (a_property.PropertyName == "Hot" && a_property.Type == PropertyType.UserOnline)
                     {
                         a_writer_roominfo.WritePropertyName("GiftTotal");
                         a_writer_roominfo.WriteValue(a_property.ValueUint);
@@ -501,17 +501,17 @@ namespace DanmakuProxy
                     }
                     break;
                 case "Huya":
-                    if (a_property.Type == PropertyType.Online)
+                    if (a_property.Type == PropertyType.UserOnline)
                     {
                         a_writer_roominfo.WritePropertyName("OnlineView");
                         a_writer_roominfo.WriteValue(a_property.ValueUint);
                     }
-                    else if (a_property.Type == PropertyType.Fans)
+                    else if (a_property.Type == PropertyType.FansNumber)
                     {
                         a_writer_roominfo.WritePropertyName("Fans");
                         a_writer_roominfo.WriteValue(a_property.ValueUint);
                     }
-                     else if (a_property.Type == PropertyType.Income)
+                     else if (a_property.Type == PropertyType.GiftScore)
                     {
                         a_writer_roominfo.WritePropertyName("GiftTotal");
                         // Fractional values are truncated and unparsable ones become 0, for
@@ -523,17 +523,17 @@ namespace DanmakuProxy
                     }
                     break;
                 default:
-                    if (a_property.Type == PropertyType.Online)
+                    if (a_property.Type == PropertyType.UserOnline)
                     {
                         a_writer_roominfo.WritePropertyName("OnlineView");
                         a_writer_roominfo.WriteValue(a_property.ValueUint);
                     }
-                    else if (a_property.Type == PropertyType.Fans)
+                    else if (a_property.Type == PropertyType.FansNumber)
                     {
                         a_writer_roominfo.WritePropertyName("Fans");
                         a_writer_roominfo.WriteValue(a_property.ValueUint);
                     }
-                    else  if (a_property.Type == PropertyType.CurrentRoomValue)
+                    else  if (a_property.Type == PropertyType.GiftScore)
                     {
                         a_writer_roominfo.WritePropertyName("GiftTotal");
                         a_writer_roominfo.WriteValue(this.stringToInt(a_property.ValueUint));
