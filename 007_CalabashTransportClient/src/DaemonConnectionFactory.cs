@@ -20,7 +20,7 @@ namespace Calabash.Transport.Client
             using (MemoryMappedFile mem = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), key), FileMode.OpenOrCreate, null, 4))
             using (MemoryMappedViewStream stream = mem.CreateViewStream())
             {
-                stream.Read(buffer, 0, buffer.Length);
+                stream.ReadExactly(buffer, 0, buffer.Length);
             }
             return new DaemonConnection<TReq, TResp>(new TcpLink(IPAddress.Loopback.ToString(), BitConverter.ToInt32(buffer, 0)));
         }

@@ -22,11 +22,12 @@ namespace DanmakuProxy.Tests
     {
         public readonly DanmakuProxy Proxy;
         public readonly DanmakuClient Client;
+        static string temp;
 
         [ModuleInitializer]
         internal static void IsolateSharedMemory()
         {
-            var temp = Directory.CreateTempSubdirectory("danmakuproxy-tests-").FullName;
+            temp = Directory.CreateTempSubdirectory("danmakuproxy-tests-").FullName;
             Environment.SetEnvironmentVariable("TMPDIR", temp);
         }
 
@@ -48,7 +49,7 @@ namespace DanmakuProxy.Tests
         {
             Proxy.KillDanmakuCore();
             Client.KillDanmakuCore();
-            Directory.Delete(Path.GetTempPath(), true);
+            Directory.Delete(temp, true);
         }
     }
 
