@@ -111,12 +111,12 @@ namespace Calabash.Platform.Common
 
         protected void ReportDiscarded(string requestId)
         {
-            this.context.EventMessageService.SendMessage(new SendDanmuResultMessage() { requestId = requestId, result = DanmuSendResult.discarded });
+            this.context.EventMessageService.SendMessage(new SendDanmuResultMessage() { requestId = requestId, result = DanmuSendResult.Discarded });
         }
 
         protected void ReportSuccessed(string requestId)
         {
-            this.context.EventMessageService.SendMessage(new SendDanmuResultMessage() { requestId = requestId, result = DanmuSendResult.successed });
+            this.context.EventMessageService.SendMessage(new SendDanmuResultMessage() { requestId = requestId, result = DanmuSendResult.Successed });
         }
 
         private AutoResetEvent timeEvent = new AutoResetEvent(false);

@@ -6,7 +6,6 @@ using Calabash.Platform.ServiceContract;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
-using Calabash.Platform.Common.Monitor;
 using Calabash.Common;
 using Calabash.Platform.Protocol.ServerContract;
 using Calabash.Platform.Model;
