@@ -25,7 +25,7 @@ namespace Calabash.Platform.Common
 
         private HttpClient client = new HttpClient();
         
-        private string host = "http://update.cloudconfig.example:19842";
+        private string host = Environment.GetEnvironmentVariable("CALABASH_CLOUD_HOST") ?? "http://update.cloudconfig.example:19842";
         private readonly string cacheFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "descriptor.cache");
         
         private CloudProvider()

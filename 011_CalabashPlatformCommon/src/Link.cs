@@ -97,7 +97,7 @@ namespace Calabash.Platform.Common
 
         /// <summary>
         /// Subscribers are notified before Clean, which removes them afterwards; for errors Clean
-        /// runs first and the handler call that follows sees no subscribers.
+        /// runs first, so the subscribers are taken before it.
         /// </summary>
         protected void FireOnClose(EventArgs<string> args)
         {
@@ -107,8 +107,9 @@ namespace Calabash.Platform.Common
 
         protected void FireOnError(EventArgs<Exception> args)
         {
+            var handler = onError;
             Clean();
-            if (onError != null) onError(this, args);
+            if (handler != null) handler(this, args);
         }
 
         private void FireOnData(EventArgs<INetLinkData> args)

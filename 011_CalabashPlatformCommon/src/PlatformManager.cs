@@ -23,8 +23,8 @@ namespace Calabash.Platform.Common
         static string platformsAssemblyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Platforms");
         
         static string commonAssemblyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Common");
-        static string x64 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Common\\x64");
-        static string x86 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Common\\x86");
+        static string x64 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Common", "x64");
+        static string x86 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Common", "x86");
         static Type configureType = typeof(IConfigureService);
         
         /// <summary>
@@ -57,11 +57,14 @@ namespace Calabash.Platform.Common
             List<string> commonFile = Directory.GetFiles(commonAssemblyPath).Where(p => Path.GetExtension(p) == ".dll").Select(p => Path.GetFileNameWithoutExtension(p)).ToList();
             List<string> files = Directory.GetFiles(platformsAssemblyPath).Where(p => Path.GetExtension(p) == ".dll").Select(p => Path.GetFileNameWithoutExtension(p)).ToList();
 
-            // Private paths let Load resolve plug-ins by simple name and pick native dependencies
-            // matching the process bitness.
-            AppDomain.CurrentDomain.AppendPrivatePath(platformsAssemblyPath);
-            AppDomain.CurrentDomain.AppendPrivatePath(commonAssemblyPath);
-            AppDomain.CurrentDomain.AppendPrivatePath((Environment.Is64BitProcess ? x64 : x86));
+            // Load resolves plug-ins by simple name from these folders, the bitness one included
+            // where it exists.
+            string[] paths = { platformsAssemblyPath, commonAssemblyPath, (Environment.Is64BitProcess ? x64 : x86) };
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
+            {
+                string file = paths.Select(p => Path.Combine(p, new AssemblyName(e.Name).Name + ".dll")).FirstOrDefault(File.Exists);
+                return file == null ? null : Assembly.LoadFrom(file);
+            };
 
             // Common libraries are loaded before the plug-ins that depend on them.
             commonFile.ForEach(p => AppDomain.CurrentDomain.Load(p));
