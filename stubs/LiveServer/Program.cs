@@ -84,7 +84,14 @@ namespace Calabash.Stubs.LiveServer
             var http = new HttpListener();
             http.Prefixes.Add($"http://127.0.0.1:{httpPort}/");
             http.Start();
-            Background(() => { while (true) ServeHttp(http.GetContext()); });
+            Background(() =>
+            {
+                while (true)
+                {
+                    var c = http.GetContext();
+                    try { ServeHttp(c); } catch (Exception e) { Console.WriteLine($"bad request {c.Request.Url}: {e.Message}"); c.Response.Abort(); }
+                }
+            });
             Console.WriteLine($"ready tcp={tcpPort} ws={wsPort} http={httpPort}");
 
             string line;
