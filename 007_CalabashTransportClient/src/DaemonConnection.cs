@@ -17,16 +17,19 @@ namespace Calabash.Transport.Client
         where TResp : IRespMessage
     {
         private const int HeartbeatPeriod = 20000;
+        private const int WelcomeTimeout = 5000;
 
         private readonly Link link;
         private readonly List<Action<Message>> handlers = new List<Action<Message>>();
         private event EventHandler onClosed;
         private Timer heartbeat;
+        private readonly ManualResetEventSlim welcomed = new ManualResetEventSlim(false);
 
         internal DaemonConnection(Link link)
         {
             this.link = link;
             link.OnMessage = Dispatch;
+            Add<WelcomeResp>(x => welcomed.Set());
             link.OnOpen += (sender, e) => heartbeat = new Timer(x => link.Write(new HeartBeatReq()), null, HeartbeatPeriod, HeartbeatPeriod);
             link.OnClose += (sender, e) =>
             {
@@ -63,11 +66,15 @@ namespace Calabash.Transport.Client
         }
 
         /// <summary>
-        /// Opens the connection; throws when the daemon can't be reached.
+        /// Opens the connection and waits for the daemon's WelcomeResp, since the daemon drops what
+        /// a client sends before it has taken the client over; throws when the daemon can't be
+        /// reached.
         /// </summary>
         public void b()
         {
+            welcomed.Reset();
             link.Open();
+            welcomed.Wait(WelcomeTimeout);
         }
 
         public void c()
