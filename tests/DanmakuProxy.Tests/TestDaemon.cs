@@ -13,7 +13,7 @@ using Calabash.Protocol.Serializer;
 namespace DanmakuProxy.Tests
 {
     /// <summary>
-    /// Loopback test server in the daemon's packet format: publishes its port under the key,
+    /// Loopback test server in the daemon's packet format: publishes its port under the key, greets,
     /// answers the three room requests, and after ConnectRoomReq sends onConnect.
     /// </summary>
     sealed class TestDaemon : IDisposable
@@ -43,6 +43,7 @@ namespace DanmakuProxy.Tests
         void Serve()
         {
             client = listener.AcceptTcpClient();
+            Send(new Calabash.Protocol.Common.WelcomeResp());
             var stream = client.GetStream();
             var head = new byte[4];
             while (true)
