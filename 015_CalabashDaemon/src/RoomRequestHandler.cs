@@ -24,7 +24,7 @@ namespace Calabash.Daemon
         /// <summary>
         /// 统计推送间隔（毫秒）
         /// </summary>
-        internal static int TotalPeriod = 5000;
+        private const int TotalPeriod = 5000;
 
         private readonly PlatformRequestHandler platforms;
         private readonly ConcurrentDictionary<Guid, RoomSession> sessions = new ConcurrentDictionary<Guid, RoomSession>();
