@@ -62,9 +62,9 @@ namespace DanmakuProxy
             else if (resp.danmu is SendGiftMessage sendGift)
             {
                 Gift gift = gifts?.Find(x => x.Id == sendGift.GiftId);
-                // The price in the platform's unit, else the first price; 0 for a gift not listed.
+                // The price in the platform's unit; 0 for a gift not listed or not priced in it.
                 decimal price = gift == null ? 0 : gift.Prices.Where(x => x.Current != null && x.Current.Name == platformUnit)
-                    .Concat(gift.Prices).Select(x => x.Value).FirstOrDefault();
+                    .Select(x => x.Value).FirstOrDefault();
                 writer.WritePropertyName("giftid");
                 writer.WriteValue(sendGift.GiftId);
                 writer.WritePropertyName("giftname");

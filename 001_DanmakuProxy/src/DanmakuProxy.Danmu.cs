@@ -54,11 +54,11 @@ namespace DanmakuProxy
             }
             else if (resp.danmu is SendGiftMessage sendGift)
             {
-                // The price in the platform's unit, else the first price; a gift missing from the
-                // list is written with an empty name and price 0.
+                // The price in the platform's unit; a gift missing from the list, or with no price
+                // in that unit, is written with price 0 (and, when missing, an empty name).
                 Gift gift = mGifts?.Find(x => x.Id == sendGift.GiftId);
                 decimal price = gift == null ? 0 : gift.Prices.Where(x => x.Current != null && x.Current.Name == platformUnit)
-                    .Concat(gift.Prices).Select(x => x.Value).FirstOrDefault();
+                    .Select(x => x.Value).FirstOrDefault();
                 writer.WritePropertyName("giftid");
                 writer.WriteValue(sendGift.GiftId);
                 writer.WritePropertyName("giftname");

@@ -74,8 +74,8 @@ namespace Calabash.Daemon
             service.OnStartError += (s, e) => client.Send(new RoomOpenErrorResp());
             service.OnReceiveDanmu += (s, e) =>
             {
-                Count(session, e.Data);
                 client.Send(new DanmuResp { danmu = e.Data });
+                Count(session, e.Data);
             };
             service.OnPropertyChanged += (s, e) => client.Send(new PropertyValueChangeResp { items = e.Data });
             service.OnGiftChanged += (s, e) =>
