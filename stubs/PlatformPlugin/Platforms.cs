@@ -1,4 +1,4 @@
-// Stand-in for the Douyu and Huya plug-ins: the ids, properties and versions each plug-in gives
+// Stand-in for the Douyu, Huya and Panda plug-ins: the ids, properties and versions each plug-in gives
 // its platform; stubs/LiveServer's cloud fills in the rest, endpoints included.
 using System.Collections.Generic;
 using Calabash.Platform.Model;
@@ -40,6 +40,27 @@ namespace Calabash.Platform.Stubs
                     Property(PropertyOwner.Room, PropertyType.UserOnline, "Online", "人气"),
                     Property(PropertyOwner.Anchor, PropertyType.FansNumber, "Subscribers", "订阅"),
                     Property(PropertyOwner.Room, PropertyType.GiftScore, "GiftScore", "礼物")
+                }
+            };
+        }
+    }
+
+    /// <summary>
+    /// Panda, reached over TCP; its properties have names of their own, so DanmakuProxy.putRoomInfo
+    /// reads them by type.
+    /// </summary>
+    internal class PandaPlatform : StubPlatform
+    {
+        protected override PlatformDescriptor Describe()
+        {
+            return new PlatformDescriptor
+            {
+                Id = "Panda",
+                Properties = new List<DisplayProperty>
+                {
+                    Property(PropertyOwner.Room, PropertyType.UserOnline, "Viewers", "观众"),
+                    Property(PropertyOwner.Anchor, PropertyType.FansNumber, "Followers", "粉丝"),
+                    Property(PropertyOwner.Room, PropertyType.GiftScore, "Bamboo", "竹子")
                 }
             };
         }

@@ -224,7 +224,13 @@ namespace Calabash.Platform.Stubs
         static User ToUser(JToken user)
         {
             if (user == null || user.Type == JTokenType.Null) return null;
-            return new User { Id = (string)user["id"], Name = (string)user["name"], NickName = (string)user["name"], Role = UserRole.观众 };
+            var grade = user["grade"];
+            return new User
+            {
+                Id = (string)user["id"], Name = (string)user["name"], NickName = (string)user["nick"],
+                Role = user["role"] != null ? (UserRole)Enum.Parse(typeof(UserRole), (string)user["role"]) : UserRole.观众,
+                Grade = grade != null ? new UserGrade { Level = (int)grade["level"], Text = (string)grade["text"] } : null
+            };
         }
 
         static void Write(INetLink link, JObject message)
