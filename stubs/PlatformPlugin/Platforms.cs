@@ -1,5 +1,5 @@
-// Stand-in for the Douyu, Huya and Panda plug-ins: the ids, properties and versions each plug-in gives
-// its platform; stubs/LiveServer's cloud fills in the rest, endpoints included.
+// Stand-in for the Douyu, Huya and Panda plug-ins: the ids, properties and versions each plug-in
+// gives its platform; stubs/LiveServer's cloud fills in the rest, endpoints included.
 using System.Collections.Generic;
 using Calabash.Platform.Model;
 
