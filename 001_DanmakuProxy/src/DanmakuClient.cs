@@ -193,6 +193,7 @@ namespace DanmakuProxy
             // Scans all processes for the host assistant. Reading MainModule can throw for
             // processes this one cannot inspect.
             foreach (Process process in Process.GetProcesses())
+            using (process)
             {
                 if (process.ProcessName.Contains("此刻主播助手") && !process.HasExited)
                 {
@@ -201,7 +202,7 @@ namespace DanmakuProxy
                         process.MainModule.FileVersionInfo.FileMinorPart.ToString() + "." +
                         process.MainModule.FileVersionInfo.FileBuildPart.ToString() + "." +
                         process.MainModule.FileVersionInfo.FilePrivatePart.ToString());
-                    System.Version definiteVersion = new System.Version("1.7.0");
+                    System.Version definiteVersion = new System.Version("1.7.0.0");
                     // The relay executable is expected in a "Danmaku" folder beside the host's
                     // executable. This path is set whenever the host is found, whatever its
                     // version.
@@ -236,6 +237,7 @@ namespace DanmakuProxy
                         p = process;
                         break;
                     }
+                    process.Dispose();
                 }
                 if (p == null)
                 {
@@ -249,6 +251,7 @@ namespace DanmakuProxy
                             FullPath = Path.Combine(documentPath, FullPath);
                         }
                         this.p = Process.Start(FullPath, "Calabash.Business.Daemon");
+                        launched = true;
                         // The relay is started at real-time priority. Only a relay launched here
                         // gets this, not one that was reused.
                         p.PriorityClass = ProcessPriorityClass.RealTime;
@@ -265,13 +268,14 @@ namespace DanmakuProxy
         }
         ~DanmakuClient()
         {
-            // A reused relay is killed too, because p holds either a found or a launched process.
-            if (this.p != null)
+            // Only a relay this client launched is ended; a reused one belongs to others.
+            if (this.p != null && launched)
             {
                 this.p.Kill();
             }
         }
         Process p = null;
+        bool launched = false;
         public int Init(string platformId, string roomId)
         {
             // A zero in the first four bytes of the shared block means no live relay. Because
@@ -322,8 +326,8 @@ namespace DanmakuProxy
         private int checkDaemon()
         {
             //获得句柄,打开共享内存"Calabash.Business.Daemon"
-            MemoryMappedFile mem = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), "Calabash.Business.Daemon"), FileMode.OpenOrCreate, null, 0X04);
-            MemoryMappedViewStream stream = mem.CreateViewStream();
+            using MemoryMappedFile mem = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), "Calabash.Business.Daemon"), FileMode.OpenOrCreate, null, 0X04);
+            using MemoryMappedViewStream stream = mem.CreateViewStream();
             //从共享内存中读取4个字节数据
             byte[] buffer = new byte[4];
             stream.Read(buffer, 0, buffer.Length);

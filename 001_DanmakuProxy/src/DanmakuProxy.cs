@@ -59,6 +59,7 @@ namespace DanmakuProxy
                         p = process;
                         break;
                     }
+                    process.Dispose();
                 }
                 if (p == null)
                 {
@@ -70,6 +71,7 @@ namespace DanmakuProxy
                             FullPath = Path.Combine(documentPath, FullPath);
                         }
                         this.p = Process.Start(FullPath, mstr_memoryfile);
+                        launched = true;
                         p.PriorityClass = ProcessPriorityClass.RealTime;
                     }
                     catch (Exception ex)
@@ -83,7 +85,8 @@ namespace DanmakuProxy
         }
         ~DanmakuProxy()
         {
-            if (this.p != null)
+            // Only a relay this object launched is ended; one found running belongs to others.
+            if (this.p != null && launched)
             {
                 this.p.Kill();
             }
@@ -92,8 +95,8 @@ namespace DanmakuProxy
         private int checkDaemon()
         {
             //获得句柄,打开共享内存
-            MemoryMappedFile mem = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), mstr_memoryfile), FileMode.OpenOrCreate, null, 0X04);
-            MemoryMappedViewStream stream = mem.CreateViewStream();
+            using MemoryMappedFile mem = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), mstr_memoryfile), FileMode.OpenOrCreate, null, 0X04);
+            using MemoryMappedViewStream stream = mem.CreateViewStream();
             //从共享内存中读取4个字节数据
             byte[] buffer = new byte[4];
             stream.Read(buffer, 0, buffer.Length);
@@ -114,6 +117,7 @@ namespace DanmakuProxy
         private string documentPath;
         List<DisplayProperty> propertyList;
         Process p = null;
+        private bool launched = false;
         private string platformUnit;
 
         private string mPlatformID;
@@ -425,6 +429,7 @@ namespace DanmakuProxy
         private void setEncoding()
         {
             foreach(Process process in Process.GetProcesses())
+            using (process)
             {
                 if(process.ProcessName.Contains("此刻主播助手") && !process.HasExited)
                 {
@@ -433,7 +438,7 @@ namespace DanmakuProxy
                         process.MainModule.FileVersionInfo.FileMinorPart.ToString() + "." +
                         process.MainModule.FileVersionInfo.FileBuildPart.ToString() +"."+
                         process.MainModule.FileVersionInfo.FilePrivatePart.ToString());
-                    System.Version definiteVersion = new System.Version("1.7.0");
+                    System.Version definiteVersion = new System.Version("1.7.0.0");
                     string FullPath = process.MainModule.FileName;
                     FullPath = Path.GetDirectoryName(FullPath);
                     documentPath = Path.Combine(FullPath, "Danmaku");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
@@ -163,6 +164,30 @@ namespace DanmakuProxy.Tests
                 daemon.Dispose();
                 Assert.Equal("LERROR:连接关闭", Next(lib));
                 Assert.Equal("", lib.GetData(true));
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void Construct(string daemon)
+        {
+            _ = daemon == "DanmakuCore.exe" ? new DanmakuProxy() : (object)new DanmakuClient();
+        }
+
+        [Fact]
+        [UnsupportedOSPlatform("windows")]
+        public void FinalizingALibraryThatFoundItsDaemonRunningLeavesTheDaemonRunning()
+        {
+            foreach (var name in new[] { "DanmakuCore.exe", "Calabash.Daemon.exe" })
+            {
+                var path = Path.Combine(Directory.CreateTempSubdirectory("found-").FullName, name);
+                File.WriteAllText(path, "#!/bin/sh\nread line\n");
+                File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
+                using var daemon = Process.Start(new ProcessStartInfo(path) { RedirectStandardInput = true });
+                Construct(name);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.False(daemon.WaitForExit(500), name);
+                daemon.Kill();
             }
         }
 
