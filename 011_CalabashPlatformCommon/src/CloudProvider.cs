@@ -166,7 +166,14 @@ namespace Calabash.Platform.Common
                 using (var reader = new StreamReader(cacheFile, Encoding.UTF8))
                 {
                     var resultString = reader.ReadToEnd();
-                    result = JsonConvert.DeserializeObject<Dictionary<string, Tuple<string, CloudDescriptor>>>(resultString, settings);
+                    try
+                    {
+                        // An empty or damaged cache counts as none, so the cloud's answer rewrites it.
+                        result = JsonConvert.DeserializeObject<Dictionary<string, Tuple<string, CloudDescriptor>>>(resultString, settings) ?? result;
+                    }
+                    catch (JsonException)
+                    {
+                    }
                     reader.Close();
                 }
             }

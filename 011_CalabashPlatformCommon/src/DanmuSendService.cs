@@ -63,9 +63,10 @@ namespace Calabash.Platform.Common
                     timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 
                     var offset = 500;
+                    QueueItem item = null;
                     try
                     {
-                        var item = Dequeue();                        
+                        item = Dequeue();                        
                         if (item != null)
                         {
                             if(string.IsNullOrEmpty(item.content))
@@ -78,12 +79,18 @@ namespace Calabash.Platform.Common
                                 context.ProtocolLink.Send(item.content, item.requestId);
                                 ReportSuccessed(item.requestId);
                                 offset = interval;
-                            } 
+                            }
+                            else
+                            {
+                                ReportDiscarded(item.requestId);
+                            }
                         }
                     }
                     catch (Exception e)
                     {
                         Console.WriteLine(e.Message);
+                        // A send that failed is reported as discarded, so the requester hears of it.
+                        if (item != null) ReportDiscarded(item.requestId);
                     }
                     timer.Change(offset, System.Threading.Timeout.Infinite);
                 }

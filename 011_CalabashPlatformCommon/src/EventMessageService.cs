@@ -13,8 +13,8 @@ namespace Calabash.Platform.Common
     internal class EventMessageService : IEventMessageService
     {
         /// <summary>
-        /// A plain List with no locking; concurrent subscribe, remove and dispatch from several
-        /// threads are not synchronised.
+        /// Every read and change of the list holds its lock, since links subscribe, clean up and
+        /// dispatch from several threads; listeners run outside it, on a copy.
         /// </summary>
         List<ListenerItem> ListenerList = new List<ListenerItem>();
 
@@ -33,7 +33,7 @@ namespace Calabash.Platform.Common
                 action = x => listener(x as TMessage),
                 messageType = typeof(TMessage)
             };
-            ListenerList.Add(item);
+            lock (ListenerList) ListenerList.Add(item);
             return item.id;
         }
 
@@ -41,8 +41,11 @@ namespace Calabash.Platform.Common
         {
             // FirstOrDefault returns null for an unknown id, and removing null from the list does
             // nothing.
-            var item = ListenerList.ToList().FirstOrDefault(p => p.id == hanlderId);
-            ListenerList.Remove(item);
+            lock (ListenerList)
+            {
+                var item = ListenerList.ToList().FirstOrDefault(p => p.id == hanlderId);
+                ListenerList.Remove(item);
+            }
         }
 
         void SendMessage(IEventMessage message)
@@ -51,7 +54,9 @@ namespace Calabash.Platform.Common
             var messageType = message.GetType();
             // ToList copies the matching listeners first, so a listener that removes handlers
             // during dispatch does not break the enumeration.
-            ListenerList.Where(p => p.messageType == messageType).ToList().ForEach(p =>
+            List<ListenerItem> listeners;
+            lock (ListenerList) listeners = ListenerList.Where(p => p.messageType == messageType).ToList();
+            listeners.ForEach(p =>
             {
                 p.action(message);
             });
@@ -61,7 +66,9 @@ namespace Calabash.Platform.Common
         {
             if (message == null) return;
             var messageType = message.GetType();
-            ListenerList.Where(p => p.messageType == messageType).ToList().ForEach(p =>
+            List<ListenerItem> listeners;
+            lock (ListenerList) listeners = ListenerList.Where(p => p.messageType == messageType).ToList();
+            listeners.ForEach(p =>
             {
                 // Each listener runs on its own task, so order is not kept and exceptions stay on
                 // the task rather than reaching the poster.
@@ -71,21 +78,21 @@ namespace Calabash.Platform.Common
 
         internal void CleanListener()
         {
-            ListenerList.Clear();
+            lock (ListenerList) ListenerList.Clear();
         }
 
         void RemoveHandler<TMessage>()
         {
             // Materialised first because removing from ListenerList while enumerating it would
             // throw.
-            ListenerList.Where(p => p.messageType == typeof(TMessage))
+            lock (ListenerList) ListenerList.Where(p => p.messageType == typeof(TMessage))
                 .ToList()
                 .ForEach(p => ListenerList.Remove(p));
         }
 
         Guid[] GetHandler<TMessage>()
         {
-            return ListenerList.Where(p => p.messageType == typeof(TMessage)).Select(p => p.id).ToArray();
+            lock (ListenerList) return ListenerList.Where(p => p.messageType == typeof(TMessage)).Select(p => p.id).ToArray();
         }
 
         void IEventMessageService.SendMessage(IEventMessage message)

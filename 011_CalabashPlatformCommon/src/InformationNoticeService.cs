@@ -41,11 +41,18 @@ namespace Calabash.Platform.Common
                     {
                         break;
                     }
-                    // An exception from a subscriber is not caught and ends this consumer task.
-                    if (this.onReport != null) this.onReport.Invoke(this, new Model.EventArgs<Log>()
+                    // An exception from a subscriber is logged, and the next report still goes out.
+                    try
                     {
-                        Data = log
-                    });
+                        if (this.onReport != null) this.onReport.Invoke(this, new Model.EventArgs<Log>()
+                        {
+                            Data = log
+                        });
+                    }
+                    catch (Exception e)
+                    {
+                        this.log4.Debug(e);
+                    }
                 }
                 this.log4.Debug("InformationNoticeService Report Exit");
             });
@@ -66,10 +73,17 @@ namespace Calabash.Platform.Common
                     {
                         break;
                     }
-                    if (this.onLog != null) this.onLog.Invoke(this, new Model.EventArgs<string>()
+                    try
                     {
-                        Data = data
-                    });
+                        if (this.onLog != null) this.onLog.Invoke(this, new Model.EventArgs<string>()
+                        {
+                            Data = data
+                        });
+                    }
+                    catch (Exception e)
+                    {
+                        this.log4.Debug(e);
+                    }
                 }
                 this.log4.Debug("InformationNoticeService Log Exit");
             });

@@ -43,12 +43,12 @@ namespace Calabash.Platform.Common
             linkHeartbeatTask = Task.Factory.StartNew(this.HeartbeatHandler, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Current);
             if (this.linkHeartbeat != null)
             {
-                // The heartbeat timer starts only once ProtocolPreparedMessage arrives; each such
-                // message starts another timer task and overwrites linkHeartTimerTask.
+                // The heartbeat timer starts once, when the first ProtocolPreparedMessage arrives;
+                // a later one leaves the running timer task alone.
                 heartbeatHanlderId = this.protocolContext.EventMessageService.OnMessage<ProtocolPreparedMessage>(e =>
                 {
                     {
-                        if (this.linkHeartbeat == null || this.linkHeartbeat.OnHeart == null) return;
+                        if (this.linkHeartbeat == null || this.linkHeartbeat.OnHeart == null || linkHeartTimerTask != null) return;
                         linkHeartTimerTask = Task.Factory.StartNew(() =>
                         {
                             // The first beat is sent about one second after preparation, then one
@@ -67,7 +67,7 @@ namespace Calabash.Platform.Common
                                     Thread.Sleep(950);
                                 }
                             }
-                        }, this.cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                        }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                     }
                 });
             }
@@ -124,14 +124,15 @@ namespace Calabash.Platform.Common
 
         private void MessageHandler()
         {
+            // The token is taken once, since Clean disposes its source; Take with it throws
+            // OperationCanceledException on cancel, which ends the loop; other exceptions from
+            // subscribers are logged and the loop continues.
+            CancellationToken token = this.cancellationTokenSource.Token;
             while (true)
             {
                 try
                 {
-                    // Take with the token throws OperationCanceledException on cancel, which ends
-                    // the loop; other exceptions from subscribers are logged and the loop
-                    // continues.
-                    INetLinkData message = messages.Take(this.cancellationTokenSource.Token);
+                    INetLinkData message = messages.Take(token);
                     this.FireOnData(new EventArgs<INetLinkData>()
                     {
                         Data = message

@@ -102,7 +102,8 @@ namespace Calabash.Platform.Common
             Task.Factory.StartNew(() =>
             {
                 var descriptors = CloudProvider.Instance.GetDescriptors(Configures.Select(p => p.Descriptor.Id).ToList());
-                var configInfoList = (from r1 in Configures join r2 in descriptors on r1.Descriptor.Id equals r2.Key select new { config = r1, descriptor = r2.Value.Item2 });
+                // An entry without data is left out, so it can't stop the others being filled.
+                var configInfoList = (from r1 in Configures join r2 in descriptors.Where(x => x.Value.Item2 != null) on r1.Descriptor.Id equals r2.Key select new { config = r1, descriptor = r2.Value.Item2 });
                 configInfoList.ToList().ForEach(p =>
                 {
                     p.config.Descriptor.ShortName = p.descriptor.Name;
@@ -127,7 +128,11 @@ namespace Calabash.Platform.Common
 
                 });
 
-            }).ContinueWith((t) => complete.Set());
+            }).ContinueWith((t) =>
+            {
+                if (t.IsFaulted) log4.Error(t.Exception);
+                complete.Set();
+            });
 
             #endregion
         }

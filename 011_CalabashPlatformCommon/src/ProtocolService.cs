@@ -499,12 +499,11 @@ namespace Calabash.Platform.Common
 
                 if (!cancellationTokenSource.IsCancellationRequested && !isRunning)
                 {
-                    this.Run();
-                    // isRunning is set after Run returns, so a failure task that clears it within
-                    // those three seconds can still be overwritten here. In that case
-                    // MonitorHandler skips Run on the next signal.
+                    // Set before Run, so a close, timeout or failure during Run that clears them
+                    // is kept and its signal leads to the next Run.
                     isRunning = true;
                     isReconnect = false;
+                    this.Run();
                 }
             }
         }
@@ -515,11 +514,13 @@ namespace Calabash.Platform.Common
         /// </summary>
         private void DanmuHandler()
         {
+            // Taken once, since Clean disposes the source while a subscriber may still be running.
+            var token = cancellationTokenSource.Token;
             while (true)
             {
                 try
                 {
-                    var danmu = danmus.Take(cancellationTokenSource.Token);
+                    var danmu = danmus.Take(token);
                     this.FireOnReceiveDanmu(new EventArgs<Danmu> { Data = danmu });
                 }
                 catch (Exception e)
@@ -550,22 +551,31 @@ namespace Calabash.Platform.Common
             isLogin = false;
             connectErrorCount = 0;
             state = State.Connecting;
+            stopEvent.Set();
+            // After a start error the loops of the last start still run, and they take the signal.
+            if (monitorTask != null) return;
             monitorTask = new Task(MonitorHandler, cancellationTokenSource.Token, TaskCreationOptions.LongRunning);
             receiveDanmuTask = new Task(DanmuHandler, cancellationTokenSource.Token, TaskCreationOptions.LongRunning);
-            stopEvent.Set();
             monitorTask.Start(TaskScheduler.Current);
             receiveDanmuTask.Start(TaskScheduler.Current);
         }
         /// <summary>
         /// A full shutdown happens only from Running. In any other state the call can only clean
-        /// up, when disposable is true. The shutdown runs on a pool task but is waited on, so the
-        /// caller blocks until it has finished.
+        /// up, when disposable is true: the monitor loop is woken to see the cancel and the link
+        /// is closed first. The shutdown runs on a pool task but is waited on, so the caller
+        /// blocks until it has finished.
         /// </summary>
         private void Stop(bool disposable)
         {
             if (state != State.Running)
             {
-                if (disposable) this.Clean();
+                if (disposable)
+                {
+                    cancellationTokenSource.Cancel();
+                    stopEvent.Set();
+                    if (protocolLink != null) protocolLink.Close(string.Empty).Wait();
+                    this.Clean();
+                }
                 return;
             }
             state = State.Closing;

@@ -7,7 +7,9 @@ using Calabash.Platform.Model;
 using Calabash.Platform.Protocol.ServerContract;
 using System.Net.WebSockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using Calabash.Platform.ServiceContract;
 using Xunit;
 
 namespace Calabash.Platform.Tests
@@ -54,6 +56,32 @@ namespace Calabash.Platform.Tests
                 Assert.Equal(new Xor().Encrypt(new byte[] { 4, 5 }), buffer);
             }
             Assert.Equal("error", Next(got));
+            server.Stop();
+        }
+
+        [Fact]
+        public void DropWhileASubscriberIsBusyEndsTheMessageThreadQuietly()
+        {
+            var notices = new InformationNoticeService(new Log4());
+            var logs = new BlockingCollection<string>();
+            ((IInformationNoticeService)notices).OnDebug += (s, e) => logs.Add(e.Data);
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            var link = LinkFactory.Instance.CreateTcpLink("tcp", new TcpServerEndpoint { IPAddr = "127.0.0.1", Port = ((IPEndPoint)server.LocalEndpoint).Port },
+                new ProtocolContext(false) { reportService = notices, eventMessageService = new EventMessageService() });
+            var (busy, release, dropped) = (new ManualResetEventSlim(), new ManualResetEventSlim(), new ManualResetEventSlim());
+            link.OnData += (s, e) => { busy.Set(); release.Wait(); };
+            link.OnError += (s, e) => dropped.Set();
+            link.Connect().Wait();
+            using (var peer = server.AcceptTcpClient())
+            {
+                peer.GetStream().Write(new byte[] { 1 });
+                Assert.True(busy.Wait(5000));
+            }
+            Assert.True(dropped.Wait(5000));
+
+            release.Set();
+            Assert.False(logs.TryTake(out var log, 1000), log);
             server.Stop();
         }
 

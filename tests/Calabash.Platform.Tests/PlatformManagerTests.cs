@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Calabash.Platform.Common;
 using Calabash.Platform.Model;
@@ -30,6 +32,10 @@ namespace Calabash.Platform.Tests
             {
                 Servers.CloudDown = false;
             }
+
+            // A damaged cache counts as none, and the cloud's answer still comes through.
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "descriptor.cache"), "{");
+            Assert.Equal("Name-dead", CloudProvider.Instance.GetDescriptors(new[] { "test", "dead" })["dead"].Item2.Name);
         }
     }
 }

@@ -71,6 +71,19 @@ namespace Calabash.Platform.Tests
         }
 
         [Fact]
+        public void StopForGoodWhileStillConnectingClosesTheLink()
+        {
+            var session = Session("test", new BlockingCollection<string>());
+            using var peer = Servers.Room.AcceptTcpClientAsync().WaitAsync(wait).Result;
+            var reader = new StreamReader(peer.GetStream());
+            Assert.Equal("join 42", reader.ReadLine());
+
+            session.Stop(true);
+            peer.GetStream().ReadTimeout = 5000;
+            Assert.Null(reader.ReadLine());
+        }
+
+        [Fact]
         public void FourthFailedConnectInARowRaisesStartError()
         {
             var got = new BlockingCollection<string>();

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Calabash.Platform.Common;
 using Calabash.Platform.Model;
+using Calabash.Platform.Model.Common;
 using Calabash.Platform.Protocol.ServerContract;
 using Calabash.Platform.ServiceContract;
 using Xunit;
@@ -48,6 +50,48 @@ namespace Calabash.Platform.Tests
 
             Assert.Equal(new[] { "first", "high", "low" }, new[] { first, second, third });
             Assert.Equal(new[] { "1 Successed", "3 Discarded", "4 Successed", "2 Successed" }, results);
+        }
+
+        [Fact]
+        public void ItemDequeuedBeforeThereIsALinkIsReportedDiscarded()
+        {
+            var context = new ProtocolContext(false) { eventMessageService = new EventMessageService(), descriptor = new PlatformDescriptor { SendDanmuInterval = 1 } };
+            var results = new BlockingCollection<string>();
+            context.eventMessageService.OnMessage<SendDanmuResultMessage>(m => results.Add(m.requestId + " " + m.result));
+            IDanmuSendService queue = new DanmuSendService_Sequence(context);
+            queue.Start();
+
+            queue.SendDanmu("text", "1", 0);
+            Assert.True(results.TryTake(out var result, 5000));
+            queue.Stop();
+            Assert.Equal("1 Discarded", result);
+        }
+
+        [Fact]
+        public void ReportsGoOnAfterASubscriberThrows()
+        {
+            var notices = new InformationNoticeService(new Log4());
+            var got = new BlockingCollection<string>();
+            ((IInformationNoticeService)notices).OnReport += (s, e) => got.Add(e.Data.Content == "first" ? throw new Exception("subscriber") : e.Data.Content);
+            ((IReportService)notices).Report(new Log { Content = "first" });
+            ((IReportService)notices).Report(new Log { Content = "second" });
+
+            Assert.True(got.TryTake(out var item, 5000));
+            Assert.Equal("second", item);
+            notices.Dispose();
+        }
+
+        [Fact]
+        public void EventServiceTakesListenersWhileItDispatchesOnAnotherThread()
+        {
+            IEventMessageService service = new EventMessageService();
+            service.OnMessage<DanmuReceivedMessage>(m => { });
+            var dispatch = Task.Run(() =>
+            {
+                for (int i = 0; i < 20000; i++) service.SendMessage(new DanmuReceivedMessage());
+            });
+            for (int i = 0; i < 20000; i++) service.RemoveHandler(service.OnMessage<DanmuReceivedMessage>(m => { }));
+            dispatch.Wait();
         }
 
         [Fact]
