@@ -11,6 +11,7 @@ namespace Calabash.Transport.Client
         private NamedPipeClientStream client = null;
         private Task worker = null;
         private volatile bool stop = false;
+        private const int ConnectTimeout = 5000;
 
         public NamePipeLink(string pipeName)
         {
@@ -23,7 +24,7 @@ namespace Calabash.Transport.Client
             var temp = new byte[8192];
             var readLength = 0;
             // The loop ends on a stop request, on a lost or missing connection, or when a read
-            // returns zero bytes (end of stream or after a failed read).
+            // returns zero bytes (end of stream or after a failed read), which closes the link.
             while (!stop)
             {
                 if (client == null || !client.IsConnected)
@@ -35,14 +36,13 @@ namespace Calabash.Transport.Client
                 }
                 catch (Exception)
                 {
-                    // A failed read closes the link and then leaves the loop through the
-                    // zero-length check below.
+                    // A failed read closes the link through the zero-length check below.
                     readLength = 0;
-                    Close();
                 }
 
                 if (readLength == 0)
                 {
+                    Close();
                     return;
                 }
 
@@ -81,7 +81,7 @@ namespace Calabash.Transport.Client
 
                    try
                    {
-                       client.Connect();
+                       client.Connect(ConnectTimeout);
                        // A client that did not connect is discarded so the next Connect builds a
                        // new stream.
                        if (!client.IsConnected)
@@ -99,6 +99,10 @@ namespace Calabash.Transport.Client
                    }
                    catch(Exception)
                    {
+                       // The failed stream is discarded and the caller hears of the failure.
+                       client.Dispose();
+                       client = null;
+                       throw;
                    }
 
                }

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Autofac;
 using Calabash.Common;
 using Calabash.Protocol;
@@ -112,6 +114,25 @@ namespace Calabash.Transport.Tests
             Assert.IsType<HeartBeatResp>(Read(stream));
             Thread.Sleep(200);
             Assert.False(stream.DataAvailable);
+        }
+
+        [Fact]
+        public void NamedPipeLinkGivesUpWithoutAServerAndClosesWhenTheServerEnds()
+        {
+            string name = "calabash-" + Guid.NewGuid().ToString("N");
+            var link = new Calabash.Transport.Client.NamePipeLink(name);
+            var failed = Task.Run(() => link.Open()).ContinueWith(t => t.IsFaulted);
+            Assert.True(failed.Wait(10000) && failed.Result);
+
+            var closed = new ManualResetEventSlim();
+            link.OnClose += (s, e) => closed.Set();
+            using (var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            {
+                var accept = server.WaitForConnectionAsync();
+                link.Open();
+                Assert.True(accept.Wait(5000));
+            }
+            Assert.True(closed.Wait(5000));
         }
 
         [Fact]
