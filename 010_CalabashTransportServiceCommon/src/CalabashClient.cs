@@ -132,6 +132,9 @@ namespace Calabash.Transport.Service.Common
 				}
                 byte[] messageData = new byte[nSize];
                 mRecvBuff.Read(messageData, 0, nSize);
+                //先越过这一帧，解析失败时也不会重复解析
+                mStart += nSize;
+                mLen -= nSize;
 
                 Packet packet = PacketHelper.ReadFrom(messageData, this.crypto);
                 if (packet != null)
@@ -142,13 +145,13 @@ namespace Calabash.Transport.Service.Common
                         messasges.Add(message);
                     }
                 }
-                
-                mStart += nSize;
-                mLen -= nSize;
             }
 
             if (mLen > 0)
             {
+                //未完整的帧移到缓存开头，缓存不再增长
+                Buffer.BlockCopy(mRecvBuff.GetBuffer(), mStart, mRecvBuff.GetBuffer(), 0, mLen);
+                mStart = 0;
                 return;
             }
 
