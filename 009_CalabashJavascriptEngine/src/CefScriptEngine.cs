@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using CefSharp;
 using CefSharp.OffScreen;
 using System.Threading;
@@ -13,7 +14,8 @@ namespace Calabash.JavascriptEngine
 
         internal CefScriptEngine()
         {
-            var indexHtmlUrl = "file:///C:/Users/jdoe/Desktop/index.html";
+            // The host page ships beside the program.
+            var indexHtmlUrl = new Uri(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "index.html")).AbsoluteUri;
             
             browser = new ChromiumWebBrowser(indexHtmlUrl);
             EventHandler<FrameLoadEndEventArgs> FrameLoadEnd = null;
@@ -45,7 +47,7 @@ namespace Calabash.JavascriptEngine
             // and the named function's return value becomes the script's result; braces are
             // doubled for string.Format.
             var scriptText = string.Format("(function(){{ {0}; return {1}(); }})()", jsFunctionScript, functionName);
-            var success = new AutoResetEvent(false);
+            using var success = new AutoResetEvent(false);
             EventHandler<FrameLoadEndEventArgs> FrameLoadEnd = null;
             FrameLoadEnd += (s, args) =>
             {
@@ -64,10 +66,10 @@ namespace Calabash.JavascriptEngine
                         }
                     },
                     TaskScheduler.Default);
+                    // The handler removes itself once the main frame has loaded, so each call
+                    // evaluates only on the load started by its own reload.
+                    browser.FrameLoadEnd -= FrameLoadEnd;
                 }
-                // The handler removes itself, so each call evaluates only on the load started by
-                // its own reload.
-                browser.FrameLoadEnd -= FrameLoadEnd;
             };
             browser.FrameLoadEnd += FrameLoadEnd;
             browser.Reload();            
