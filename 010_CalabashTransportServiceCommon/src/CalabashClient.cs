@@ -77,7 +77,8 @@ namespace Calabash.Transport.Service.Common
             try
             {
                 if(dataHanlderTask.Status == TaskStatus.Running)dataHanlderTask.Wait();
-                if(messageHanlderTask.Status == TaskStatus.Running)messageHanlderTask.Wait();
+                //应答失败时在协议线程上关闭，不能等待自身
+                if(messageHanlderTask.Status == TaskStatus.Running && Task.CurrentId != messageHanlderTask.Id)messageHanlderTask.Wait();
             }
             catch{}
             finally
