@@ -129,7 +129,7 @@ namespace Calabash.Transport.Service.Common
 				
                 if (mLen < nSize)
 				{
-					return;
+					break;
 				}
                 byte[] messageData = new byte[nSize];
                 mRecvBuff.Read(messageData, 0, nSize);
