@@ -44,7 +44,7 @@ namespace Calabash.Transport.Client
         /// <summary>
         /// Adds a handler for a response type.
         /// </summary>
-        public void b<T>(Action<T> handler) where T : TResp
+        public void AddHandler<T>(Action<T> handler) where T : TResp
         {
             Add(handler);
         }
@@ -52,7 +52,7 @@ namespace Calabash.Transport.Client
         /// <summary>
         /// Adds a handler for every received message that is a T.
         /// </summary>
-        public void c<T>(Action<T> handler) where T : Message
+        public void AddMessageHandler<T>(Action<T> handler) where T : Message
         {
             Add(handler);
         }
@@ -60,7 +60,7 @@ namespace Calabash.Transport.Client
         /// <summary>
         /// Adds a handler for the close of the connection.
         /// </summary>
-        public void b(EventHandler handler)
+        public void AddClosedHandler(EventHandler handler)
         {
             onClosed += handler;
         }
@@ -70,14 +70,14 @@ namespace Calabash.Transport.Client
         /// a client sends before it has taken the client over; throws when the daemon can't be
         /// reached.
         /// </summary>
-        public void b()
+        public void Open()
         {
             welcomed.Reset();
             link.Open();
             welcomed.Wait(WelcomeTimeout);
         }
 
-        public void c()
+        public void Close()
         {
             link.Shut();
         }
@@ -85,7 +85,7 @@ namespace Calabash.Transport.Client
         /// <summary>
         /// Sends a request; nothing is sent while the connection is closed.
         /// </summary>
-        public void b<T>(T request) where T : TReq
+        public void Send<T>(T request) where T : TReq
         {
             link.Write((Message)(object)request);
         }

@@ -12,7 +12,7 @@ namespace Calabash.Transport.Client
         /// A connection, not yet open, to the daemon on this machine whose port is published in
         /// the 4-byte block of the shared memory named key.
         /// </summary>
-        public static DaemonConnection<TReq, TResp> b<TReq, TResp>(string key)
+        public static DaemonConnection<TReq, TResp> Create<TReq, TResp>(string key)
             where TReq : IReqMessage
             where TResp : IRespMessage
         {

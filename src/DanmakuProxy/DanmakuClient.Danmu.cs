@@ -14,7 +14,7 @@ namespace DanmakuProxy
         /// Each danmu enqueues one JSON object, the same lines DanmakuProxy writes: "type" is chat,
         /// gift, follow, join or notice; the sender's fields follow, then the kind's own.
         /// </summary>
-        private void d(DanmuResp resp)
+        private void danmu(DanmuResp resp)
         {
             string type = resp.danmu is ChatMessage ? "chat" : resp.danmu is SendGiftMessage ? "gift"
                 : resp.danmu is FollowMessage ? "follow" : resp.danmu is JoinRoomMessage ? "join"

@@ -221,7 +221,7 @@ namespace DanmakuProxy
         public DanmakuClient()
         {
             mDanmakuList = new Queue<string>();
-            p = null;
+            daemonProcess = null;
             platformUnit = null;
             propertyList = null;
             // Must run before the relay lookup, because it sets documentPath, which the launch
@@ -234,12 +234,12 @@ namespace DanmakuProxy
                     // An already running relay is reused and not started again.
                     if (process.ProcessName.Contains("Calabash.Daemon") && !process.HasExited)
                     {
-                        p = process;
+                        daemonProcess = process;
                         break;
                     }
                     process.Dispose();
                 }
-                if (p == null)
+                if (daemonProcess == null)
                 {
                     try
                     {
@@ -250,11 +250,11 @@ namespace DanmakuProxy
                         {
                             FullPath = Path.Combine(documentPath, FullPath);
                         }
-                        this.p = Process.Start(FullPath, "Calabash.Business.Daemon");
+                        this.daemonProcess = Process.Start(FullPath, "Calabash.Business.Daemon");
                         launched = true;
                         // The relay is started at real-time priority. Only a relay launched here
                         // gets this, not one that was reused.
-                        p.PriorityClass = ProcessPriorityClass.RealTime;
+                        daemonProcess.PriorityClass = ProcessPriorityClass.RealTime;
                     }
                     catch (Exception ex)
                     {
@@ -269,12 +269,12 @@ namespace DanmakuProxy
         ~DanmakuClient()
         {
             // Only a relay this client launched is ended; a reused one belongs to others.
-            if (this.p != null && launched)
+            if (this.daemonProcess != null && launched)
             {
-                this.p.Kill();
+                this.daemonProcess.Kill();
             }
         }
-        Process p = null;
+        Process daemonProcess = null;
         bool launched = false;
         public int Init(string platformId, string roomId)
         {
@@ -292,28 +292,28 @@ namespace DanmakuProxy
 
             try
             {
-                this.connection = DaemonConnectionFactory.b<IDaemonReqMessage, IDaemonRespMessage>(
+                this.connection = DaemonConnectionFactory.Create<IDaemonReqMessage, IDaemonRespMessage>(
                    "Calabash.Business.Daemon");
                 // Handlers are registered before the connection is opened on the final line, so no
                 // early message is missed.
-                this.connection.c<DaemonMessage>(new System.Action<DaemonMessage>(onMessage));
-                this.connection.b<GetSupportPlatformListResp>(new System.Action<GetSupportPlatformListResp>(platformList));
-                this.connection.b<SelectRoomResp>(new System.Action<SelectRoomResp>(selectRoom));
-                this.connection.b<RoomOpenResp>(new System.Action<RoomOpenResp>(roomOpen));
-                this.connection.b<RoomOpenErrorResp>(new Action<RoomOpenErrorResp>(roomOpenError));
-                this.connection.b<DanmuResp>(new System.Action<DanmuResp>(d));
+                this.connection.AddMessageHandler<DaemonMessage>(onMessage);
+                this.connection.AddHandler<GetSupportPlatformListResp>(platformList);
+                this.connection.AddHandler<SelectRoomResp>(selectRoom);
+                this.connection.AddHandler<RoomOpenResp>(roomOpen);
+                this.connection.AddHandler<RoomOpenErrorResp>(roomOpenError);
+                this.connection.AddHandler<DanmuResp>(danmu);
 
-                this.connection.b<PropertyValueChangeResp>(new System.Action<PropertyValueChangeResp>(propertyValueChange));
-                this.connection.b<DanmuTotalResp>(new System.Action<DanmuTotalResp>(danmuTotal));
-                this.connection.b<GiftListChangedResp>(new System.Action<GiftListChangedResp>(giftListChange));
-                this.connection.b<GetPlatformUserResp>(new System.Action<GetPlatformUserResp>(getPlatformUser));
-                this.connection.b<UserLoginSuccessed>(new System.Action<UserLoginSuccessed>(userLoginSucceeded));
-                this.connection.b<ReportResp>(new System.Action<ReportResp>(report));
-                this.connection.b<DebugResp>(new System.Action<DebugResp>(debug));
-                this.connection.b<SendDanmuResp>(new System.Action<SendDanmuResp>(sendDanmu));
-                this.connection.b(new EventHandler(connectionClosed));
+                this.connection.AddHandler<PropertyValueChangeResp>(propertyValueChange);
+                this.connection.AddHandler<DanmuTotalResp>(danmuTotal);
+                this.connection.AddHandler<GiftListChangedResp>(giftListChange);
+                this.connection.AddHandler<GetPlatformUserResp>(getPlatformUser);
+                this.connection.AddHandler<UserLoginSuccessed>(userLoginSucceeded);
+                this.connection.AddHandler<ReportResp>(report);
+                this.connection.AddHandler<DebugResp>(debug);
+                this.connection.AddHandler<SendDanmuResp>(sendDanmu);
+                this.connection.AddClosedHandler(connectionClosed);
                 // Opens the connection. Any failure is logged and rethrown to the caller.
-                this.connection.b();
+                this.connection.Open();
 
             }
             catch (Exception ex)
@@ -367,7 +367,7 @@ namespace DanmakuProxy
         {
             if (this.connection != null)
             {
-                this.connection.c();
+                this.connection.Close();
             }
         }
         //开始
@@ -382,15 +382,15 @@ namespace DanmakuProxy
             DanmuRequest.room = mRoomID;
             // Requests are sent in this order: platform list (for the currency unit), room
             // selection (for the property list), then connect.
-            this.connection.b<GetSupportPlatformListReq>(new GetSupportPlatformListReq());
-            this.connection.b<SelectRoomReq>(new SelectRoomReq
+            this.connection.Send(new GetSupportPlatformListReq());
+            this.connection.Send(new SelectRoomReq
             {
 
                 platformId = mPlatformID,
                 roomId = mRoomID
             });
 
-            this.connection.b<ConnectRoomReq>(DanmuRequest);
+            this.connection.Send(DanmuRequest);
             return 0;
         }
 
@@ -479,9 +479,9 @@ namespace DanmakuProxy
 
         public void KillDanmakuCore()
         {
-            if (p != null)
+            if (daemonProcess != null)
             {
-                p.Kill();
+                daemonProcess.Kill();
             }
         }
 

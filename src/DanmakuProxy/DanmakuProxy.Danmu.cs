@@ -16,7 +16,7 @@ namespace DanmakuProxy
         /// unit go through ConvertBase64. Danmu from a user whose id, name or nickname is in the
         /// blacklist are dropped.
         /// </summary>
-        private void doWork(DanmuResp resp)
+        private void danmu(DanmuResp resp)
         {
             User user = (resp.danmu as UserDanmu)?.FromUser;
             if (user != null && (m_blackList.Contains(user.Id) || m_blackList.Contains(user.Name) || m_blackList.Contains(user.NickName)))

@@ -33,7 +33,7 @@ namespace DanmakuProxy
         {
             mDanmakuList = new Queue<string>();
             propertyList = null;
-            p = null;
+            daemonProcess = null;
             // Starts as "unknow" rather than null, so a value exists even if no platform
             // descriptor matches.
             platformUnit = "unknow";
@@ -56,12 +56,12 @@ namespace DanmakuProxy
                 {
                     if (process.ProcessName.Contains("DanmakuCore")&&!process.HasExited)
                     {
-                        p = process;
+                        daemonProcess = process;
                         break;
                     }
                     process.Dispose();
                 }
-                if (p == null)
+                if (daemonProcess == null)
                 {
                     try
                     {
@@ -70,9 +70,9 @@ namespace DanmakuProxy
                         {
                             FullPath = Path.Combine(documentPath, FullPath);
                         }
-                        this.p = Process.Start(FullPath, mstr_memoryfile);
+                        this.daemonProcess = Process.Start(FullPath, mstr_memoryfile);
                         launched = true;
-                        p.PriorityClass = ProcessPriorityClass.RealTime;
+                        daemonProcess.PriorityClass = ProcessPriorityClass.RealTime;
                     }
                     catch (Exception ex)
                     {
@@ -86,9 +86,9 @@ namespace DanmakuProxy
         ~DanmakuProxy()
         {
             // Only a relay this object launched is ended; one found running belongs to others.
-            if (this.p != null && launched)
+            if (this.daemonProcess != null && launched)
             {
-                this.p.Kill();
+                this.daemonProcess.Kill();
             }
         }
 
@@ -116,13 +116,13 @@ namespace DanmakuProxy
 
         private string documentPath;
         List<DisplayProperty> propertyList;
-        Process p = null;
+        Process daemonProcess = null;
         private bool launched = false;
         private string platformUnit;
 
         private string mPlatformID;
         private string mRoomID;
-        DaemonConnection<IDaemonReqMessage, IDaemonRespMessage> basePlatforms;
+        DaemonConnection<IDaemonReqMessage, IDaemonRespMessage> connection;
 
         ///
         //返回值：0成功 -1失败
@@ -142,23 +142,23 @@ namespace DanmakuProxy
             {
                 // Gifts from a previous room are cleared before reconnecting.
                 mGifts = null;
-                basePlatforms = DaemonConnectionFactory.b<IDaemonReqMessage, IDaemonRespMessage>(mstr_memoryfile);
+                connection = DaemonConnectionFactory.Create<IDaemonReqMessage, IDaemonRespMessage>(mstr_memoryfile);
 
-                basePlatforms.b<GetSupportPlatformListResp>(new Action<GetSupportPlatformListResp>(platformList));
-                basePlatforms.b<SelectRoomResp>(new Action<SelectRoomResp>(selectRoom));
-                basePlatforms.b<RoomOpenResp>(new Action<RoomOpenResp>(roomOpen));
-                basePlatforms.b<RoomOpenErrorResp>(new Action<RoomOpenErrorResp>(roomOpenError));
-                basePlatforms.b<DanmuResp>(new Action<DanmuResp>(doWork));
-                basePlatforms.b<PropertyValueChangeResp>(new Action<PropertyValueChangeResp>(propertyValueChanage));
-                basePlatforms.b<DanmuTotalResp>(new Action<DanmuTotalResp>(platformUser));
-                basePlatforms.b<GiftListChangedResp>(new Action<GiftListChangedResp>(giftListChanage));
-                basePlatforms.b<ReportResp>(new Action<ReportResp>(report));
+                connection.AddHandler<GetSupportPlatformListResp>(platformList);
+                connection.AddHandler<SelectRoomResp>(selectRoom);
+                connection.AddHandler<RoomOpenResp>(roomOpen);
+                connection.AddHandler<RoomOpenErrorResp>(roomOpenError);
+                connection.AddHandler<DanmuResp>(danmu);
+                connection.AddHandler<PropertyValueChangeResp>(propertyValueChanage);
+                connection.AddHandler<DanmuTotalResp>(danmuTotal);
+                connection.AddHandler<GiftListChangedResp>(giftListChanage);
+                connection.AddHandler<ReportResp>(report);
 
 
-                basePlatforms.b(new EventHandler(connectionClosed));
+                connection.AddClosedHandler(connectionClosed);
 
                 // Opens the connection only after every handler is registered.
-                basePlatforms.b();
+                connection.Open();
             }
             catch (Exception ex)
             {
@@ -192,27 +192,27 @@ namespace DanmakuProxy
         //关闭
         public void Close()
         {
-            if (this.basePlatforms != null)
+            if (this.connection != null)
             {
-                this.basePlatforms.c();
+                this.connection.Close();
             }
         }
         //开始
         public int Start()
         {
-            if (this.basePlatforms == null)
+            if (this.connection == null)
             {
                 return -1;
             }
             // Same order as the client: platform list, then room select, then connect.
-            basePlatforms.b<GetSupportPlatformListReq>(new GetSupportPlatformListReq());
-            basePlatforms.b<SelectRoomReq>(new SelectRoomReq
+            connection.Send(new GetSupportPlatformListReq());
+            connection.Send(new SelectRoomReq
             {
 
                 platformId = mPlatformID,
                 roomId = mRoomID
             });
-            basePlatforms.b<ConnectRoomReq>(new ConnectRoomReq
+            connection.Send(new ConnectRoomReq
             {
 
                 platformId = mPlatformID,
@@ -289,7 +289,7 @@ namespace DanmakuProxy
         /// Each statistics tick enqueues one JSON object of type "roominfo" built from the current
         /// property list.
         /// </summary>
-        private void platformUser(DanmuTotalResp resp)
+        private void danmuTotal(DanmuTotalResp resp)
         {
             StringWriter stringWriter = new StringWriter();
             Newtonsoft.Json.JsonWriter writer = new JsonTextWriter(stringWriter);
@@ -576,9 +576,9 @@ namespace DanmakuProxy
 
         public void KillDanmakuCore()
         {
-            if (p != null)
+            if (daemonProcess != null)
             {
-                p.Kill();
+                daemonProcess.Kill();
             }
         }
 

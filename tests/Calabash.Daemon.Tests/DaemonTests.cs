@@ -74,22 +74,22 @@ namespace Calabash.Daemon.Tests
         public DaemonTests(DaemonFixture daemon)
         {
             this.daemon = daemon;
-            connection = DaemonConnectionFactory.b<IDaemonReqMessage, IDaemonRespMessage>(daemon.Key);
-            connection.b<GetSupportPlatformListResp>(received.Add);
-            connection.b<SelectRoomResp>(received.Add);
-            connection.b<RoomOpenResp>(received.Add);
-            connection.b<RoomOpenErrorResp>(received.Add);
-            connection.b<DanmuResp>(received.Add);
-            connection.b<DanmuTotalResp>(received.Add);
-            connection.b<UserLoginSuccessed>(received.Add);
-            connection.b<SendDanmuResp>(received.Add);
-            connection.b<GetPlatformUserResp>(received.Add);
-            connection.b();
+            connection = DaemonConnectionFactory.Create<IDaemonReqMessage, IDaemonRespMessage>(daemon.Key);
+            connection.AddHandler<GetSupportPlatformListResp>(received.Add);
+            connection.AddHandler<SelectRoomResp>(received.Add);
+            connection.AddHandler<RoomOpenResp>(received.Add);
+            connection.AddHandler<RoomOpenErrorResp>(received.Add);
+            connection.AddHandler<DanmuResp>(received.Add);
+            connection.AddHandler<DanmuTotalResp>(received.Add);
+            connection.AddHandler<UserLoginSuccessed>(received.Add);
+            connection.AddHandler<SendDanmuResp>(received.Add);
+            connection.AddHandler<GetPlatformUserResp>(received.Add);
+            connection.Open();
         }
 
         public void Dispose()
         {
-            connection.c();
+            connection.Close();
         }
 
         /// <summary>
@@ -115,19 +115,19 @@ namespace Calabash.Daemon.Tests
         [Fact]
         public void PlatformListAndRoomPropertiesAreAnswered()
         {
-            connection.b(new GetSupportPlatformListReq());
+            connection.Send(new GetSupportPlatformListReq());
             var douyu = Next<GetSupportPlatformListResp>().List.Single(p => p.Id == "Douyu");
             Assert.Equal("Fishball", douyu.DefaultCurrency.Name);
             Assert.IsType<TcpServerEndpoint>(douyu.EndpointList.Single());
 
-            connection.b(new SelectRoomReq { platformId = "Huya", roomId = "r0" });
+            connection.Send(new SelectRoomReq { platformId = "Huya", roomId = "r0" });
             Assert.Equal(new[] { "Online", "Subscribers", "GiftScore" }, Next<SelectRoomResp>().propertyList.Select(p => p.PropertyName));
         }
 
         [Fact]
         public void RoomOpensAndStreamsWhatIsTypedIntoIt()
         {
-            connection.b(new ConnectRoomReq { platformId = "Douyu", room = "r1" });
+            connection.Send(new ConnectRoomReq { platformId = "Douyu", room = "r1" });
             Assert.Contains(Next<RoomOpenResp>().InitData.Gifts, g => g.Id == "rocket");
 
             daemon.Type("chat r1 1002 hello");
@@ -142,7 +142,7 @@ namespace Calabash.Daemon.Tests
         [Fact]
         public void UnknownPlatformIsRefused()
         {
-            connection.b(new ConnectRoomReq { platformId = "Nowhere", room = "r2" });
+            connection.Send(new ConnectRoomReq { platformId = "Nowhere", room = "r2" });
             Next<RoomOpenErrorResp>();
         }
 
@@ -150,15 +150,15 @@ namespace Calabash.Daemon.Tests
         public void DanmuSentAfterLoginComesBackIntoTheRoom()
         {
             var cookies = new Dictionary<string, string> { { "token", "token-alice" } };
-            connection.b(new GetPlatformUserReq { platformId = "Huya", cookies = cookies });
+            connection.Send(new GetPlatformUserReq { platformId = "Huya", cookies = cookies });
             Assert.Equal("alice", Next<GetPlatformUserResp>().user.Name);
 
-            connection.b(new ConnectRoomReq { platformId = "Huya", room = "r3" });
+            connection.Send(new ConnectRoomReq { platformId = "Huya", room = "r3" });
             Next<RoomOpenResp>();
-            connection.b(new SendDanmuReq { text = "too early", requestId = "q0", weight = 1 });
-            connection.b(new SetLinkAuthReq { cookies = cookies });
+            connection.Send(new SendDanmuReq { text = "too early", requestId = "q0", weight = 1 });
+            connection.Send(new SetLinkAuthReq { cookies = cookies });
             Next<UserLoginSuccessed>();
-            connection.b(new SendDanmuReq { text = "hi all", requestId = "q1", weight = 1 });
+            connection.Send(new SendDanmuReq { text = "hi all", requestId = "q1", weight = 1 });
 
             var sent = Next<SendDanmuResp>();
             Assert.Equal(("q1", DanmuSendResult.Successed), (sent.requestId, sent.result));
