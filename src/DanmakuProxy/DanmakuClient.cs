@@ -101,17 +101,17 @@ namespace DanmakuProxy
                 while (enumerator.MoveNext())
                 {
                     PropertyValue current = enumerator.Current;
-                    using (List<DisplayProperty>.Enumerator enumerator_1 = propertyList.
+                    using (List<DisplayProperty>.Enumerator displayEnumerator = propertyList.
                         GetEnumerator())
                     {
-                        while (enumerator_1.MoveNext())
+                        while (displayEnumerator.MoveNext())
                         {
-                            DisplayProperty current_1 = enumerator_1.Current;
+                            DisplayProperty display = displayEnumerator.Current;
                             // Matching is by exact, case-sensitive name. Every property with that
                             // name is updated, not just the first.
-                            if (current_1.PropertyName.Equals(current.Property))
+                            if (display.PropertyName.Equals(current.Property))
                             {
-                                current_1.ValueUint = current.Value;
+                                display.ValueUint = current.Value;
                             }
                         }
                     }

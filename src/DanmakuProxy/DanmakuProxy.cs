@@ -347,22 +347,22 @@ namespace DanmakuProxy
                 while (enumerator.MoveNext())
                 {
                     PropertyValue current = enumerator.Current;
-                    using (List<DisplayProperty>.Enumerator enumerator_1 = propertyList.GetEnumerator())
+                    using (List<DisplayProperty>.Enumerator displayEnumerator = propertyList.GetEnumerator())
                     {
                         try
                         {
-                            while (enumerator_1.MoveNext())
+                            while (displayEnumerator.MoveNext())
                             {
-                                DisplayProperty current_1 = enumerator_1.Current;
-                                if (current_1.PropertyName.Equals(current.Property))
+                                DisplayProperty display = displayEnumerator.Current;
+                                if (display.PropertyName.Equals(current.Property))
                                 {
-                                    current_1.ValueUint = current.Value;
+                                    display.ValueUint = current.Value;
                                 }
                             }
                         }
                         finally
                         {
-                            enumerator_1.Dispose();
+                            displayEnumerator.Dispose();
                         }
                     }
                 }
