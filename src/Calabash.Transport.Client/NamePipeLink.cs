@@ -62,7 +62,7 @@ namespace Calabash.Transport.Client
                 {
                     if (client == null)
                     {
-                        client = client = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+                        client = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                     }
                 }
             }

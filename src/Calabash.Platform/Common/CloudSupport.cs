@@ -200,7 +200,7 @@ namespace Calabash.Platform.Common
                     }
                     else
                     {
-                        var _ = serializer.Deserialize(reader);
+                        serializer.Deserialize(reader);
                     }
                 }
 

@@ -18,7 +18,7 @@ namespace Calabash.Platform.Common
         {
             var task = new Task(() =>
             {
-                Thread.Sleep((int)timeout * 1000);
+                Thread.Sleep(timeout * 1000);
                 if (!isCancel)
                     action();
             }, TaskCreationOptions.LongRunning);

@@ -41,7 +41,7 @@ namespace Calabash.Platform.Common
             {
                 using (var engine = JavascriptEngineHelper.Create())
                 {
-                    var temp = engine.CallFunction<int>(script, "test");
+                    engine.CallFunction<int>(script, "test");
                 }
             }
             catch

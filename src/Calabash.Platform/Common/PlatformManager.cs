@@ -17,7 +17,7 @@ namespace Calabash.Platform.Common
     /// Built once per type by the static constructor; every instance shares the loaded
     /// configurations and the gate event.
     /// </summary>
-    [InjectAttribute]
+    [Inject]
     class PlatformManager : ICalabashService
     {
         static string platformsAssemblyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Platforms");
@@ -87,9 +87,9 @@ namespace Calabash.Platform.Common
 
             // Null configurations are dropped; for duplicate ids the highest MainVersion wins,
             // ties broken by the highest SubVersion.
-            IEnumerable<Configure> configList2 = (from r in configList where r != null group r by r.Descriptor.Id into g select g.OrderByDescending(x => x.MainVersion).ThenByDescending(x => x.SubVersion).FirstOrDefault());
+            IEnumerable<Configure> newestConfigList = (from r in configList where r != null group r by r.Descriptor.Id into g select g.OrderByDescending(x => x.MainVersion).ThenByDescending(x => x.SubVersion).FirstOrDefault());
 
-            Configures = configList2.Where(p => p != null).ToList();
+            Configures = newestConfigList.Where(p => p != null).ToList();
 
             // Copies the winning version onto the descriptor so consumers see which plug-in
             // version was chosen.

@@ -64,8 +64,7 @@ namespace Calabash.Platform.Common
         /// </summary>
         internal T Get<T>() where T: class
         {
-            T t;
-            t = default(T);
+            T t = default(T);
 
             Type type = typeof(T);
             if (Data.ContainsKey(type))

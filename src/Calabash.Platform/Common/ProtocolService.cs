@@ -302,8 +302,8 @@ namespace Calabash.Platform.Common
             IEventMessageService eventMessageService = new EventMessageService();
             protocolContext.eventMessageService = eventMessageService;
             protocolContext.linkFactory = linkFactory;
-            protocolContext.protocolMessageConvertor = (IProtocolMessageConvertor)this.protocolMessageConvertor;
-            protocolContext.protocolMessageHandler = (IProtocolMessageHandler)this.protocolMessageHandler;
+            protocolContext.protocolMessageConvertor = this.protocolMessageConvertor;
+            protocolContext.protocolMessageHandler = this.protocolMessageHandler;
             protocolContext.reportService = this.noticeService;
             protocolContext.descriptor = descriptor;
             protocolContext.cloudReportService = new CloudReportService(descriptor);
@@ -329,12 +329,12 @@ namespace Calabash.Platform.Common
                         }
                         catch (Exception e)
                         {
-                            log4.Debug($"Colud Report Error");
+                            log4.Debug("Colud Report Error");
                             log4.Debug(e);
                         }
                     }
                 }
-                log4.Debug($"Colud Task Exit");
+                log4.Debug("Colud Task Exit");
             }, TaskCreationOptions.LongRunning);
         }
         private State state = State.Ready;
@@ -616,7 +616,7 @@ namespace Calabash.Platform.Common
         private void Clean()
         {
             disposable = true;
-            log4.Debug($"ProtocolService Clean Up");
+            log4.Debug("ProtocolService Clean Up");
             cancellationTokenSource.Cancel();
             cancellationTokenSource.Dispose();
             if (protocolLink != null)
@@ -680,7 +680,7 @@ namespace Calabash.Platform.Common
                 {
                     ReportService.Report(new Log { Type = LogType.Information, Content = "设置身份验证失败: " + ex.Message });
                 }
-                ex.Log(ReportService, $"设置身份验证失败: " + ex.Message);
+                ex.Log(ReportService, "设置身份验证失败: " + ex.Message);
             }
         }
 
@@ -743,7 +743,7 @@ namespace Calabash.Platform.Common
                 var key = new Property { Owner = p.Owner, PropertyName = p.Property };
                 // The update delegate ignores the stored value and returns the new p.Value, so the
                 // latest value always wins. Cache keys match on owner plus property name.
-                propertyValueCache.AddOrUpdate(key, p.Value, (x, v) => v = p.Value);
+                propertyValueCache.AddOrUpdate(key, p.Value, (x, v) => p.Value);
             });
             if (onPropertyChanged != null) onPropertyChanged(this, args);
         }
@@ -811,7 +811,7 @@ namespace Calabash.Platform.Common
         }
         private void OnLinkOpen(object sender, EventArgs<ServerEndpoint> e)
         {
-            ReportService.WriteLog($"链路连接成功");
+            ReportService.WriteLog("链路连接成功");
         }
     }
 }

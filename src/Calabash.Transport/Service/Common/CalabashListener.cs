@@ -47,7 +47,7 @@ namespace Calabash.Transport.Service.Common
 
         void IListener.Start()
         {
-            log4.Info(string.Format("TCP 服务启动成功"));
+            log4.Info("TCP 服务启动成功");
             Start();
             acceptTask = Task.Factory.StartNew(AcceptHandler, cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
         }
@@ -83,7 +83,7 @@ namespace Calabash.Transport.Service.Common
                     }
                     else
                     {
-                        log4.Info(string.Format("TCP 客户端已超过最大连接数"));
+                        log4.Info("TCP 客户端已超过最大连接数");
                         Task.Factory.StartNew(() => client.Close());
                     }
                 }

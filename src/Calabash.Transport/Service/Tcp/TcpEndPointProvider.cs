@@ -69,9 +69,8 @@ namespace Calabash.Transport.Service.Tcp
             // the bind.
             var ports = ipGlobalProperties.GetActiveTcpListeners().Select(p => p.Port);
 
-            var r = true;
             // Repeats until the random port is not among the active listeners.
-            while (r = ports.Contains(port))
+            while (ports.Contains(port))
             {
                 port = rd.Next(10000, 20000);
             }
