@@ -39,7 +39,7 @@ namespace Calabash.Transport.Service.Tcp
             get
             {
                 // 写入端口信息
-                ShareMemoryManagerHelper.Write(shareMemoryKey, BitConverter.GetBytes(serverEndpoint.Port).Take(4).ToArray());
+                ShareMemoryManagerHelper.Write(shareMemoryKey, BitConverter.GetBytes(serverEndpoint.Port).Take(ShareMemoryManagerHelper.BUFFE_SIZE).ToArray());
                 return serverEndpoint;
             }
         }
